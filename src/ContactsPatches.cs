@@ -317,7 +317,7 @@ internal static class ContactsPatches
 	internal static bool UpdateLoading(ContactsDialog dialog)
 	{
 		bool loading = Pending.TryGetValue(dialog, out Loading? state);
-		bool draining = Restoring.TryGetValue(dialog, out PriorityQueue<ContactItem, long>? activeSlots);
+		bool draining = Restoring.TryGetValue(dialog, out PriorityQueue<ContactItem, long>? queued);
 		if (!loading && !draining)
 			return SortRequested(dialog);
 
@@ -347,20 +347,20 @@ internal static class ContactsPatches
 
 			if (draining)
 			{
-				while (remaining > 0 && activeSlots!.TryDequeue(out ContactItem? stored, out _))
+				while (remaining > 0 && queued!.TryDequeue(out ContactItem? item, out _))
 				{
 					remaining--;
 					try
 					{
-						if (!stored.IsRemoved && !stored.Slot.ActiveSelf)
-							stored.Slot.ActiveSelf = true;
+						if (!item.IsRemoved && !item.Slot.ActiveSelf)
+							item.Slot.ActiveSelf = true;
 					}
 					catch (Exception exception)
 					{
 						ReportError?.Invoke(exception);
 					}
 				}
-				if (activeSlots!.Count == 0)
+				if (queued!.Count == 0)
 					_ = Restoring.Remove(dialog);
 			}
 
